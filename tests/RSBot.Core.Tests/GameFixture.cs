@@ -1,0 +1,62 @@
+/*
+ * Starts the game server stand-in on a free port and the core against it, once for all tests, and
+ * logs the test character in.
+ */
+using RSBot.Core;
+using RSBot.Core.Network.Handler.Agent.Character;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RSBot.Core.Tests;
+
+public static class GameFixture
+{
+    private static readonly object Sync = new();
+    public static GameServer.Server Server { get; private set; }
+
+    public static string RepoRoot
+    {
+        get
+        {
+            var dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs")))
+                dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+    }
+
+    /// <summary>The core started, connected and in game as the world's first character.</summary>
+    public static void InGame()
+    {
+        lock (Sync)
+        {
+            if (Server == null)
+            {
+                var media = Path.Combine(RepoRoot, "stubs", "Media");
+                Environment.SetEnvironmentVariable("RSBOT_MEDIA", media);
+                Kernel.BasePath = Directory.CreateTempSubdirectory().FullName;
+                Server = new GameServer.Server(GameServer.World.Load(Path.Combine(RepoRoot, "stubs", "GameServer", "world.json"), media));
+                Server.World.FatigueIntervalSeconds = 1;
+                Server.Start(0);
+                Environment.SetEnvironmentVariable("RSBOT_GAME_PORT", Server.Port.ToString());
+                Kernel.Initialize();
+            }
+            if (Game.Ready && Network.GameConnection.Connected)
+                return;
+            Kernel.Connect();
+            AgentLogin.Send("jalle", "secret", "Jalle");
+            Until(() => Game.Ready);
+        }
+    }
+
+    public static void Until(Func<bool> condition, int milliseconds = 5000)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            if (waited > milliseconds)
+                throw new TimeoutException("Condition not met in time.");
+            Thread.Sleep(20);
+        }
+    }
+}
