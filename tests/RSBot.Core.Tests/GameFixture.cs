@@ -1,6 +1,7 @@
 /*
  * Starts the game server stand-in on a free port and the core against it, once for all tests, and
- * logs the test character in.
+ * logs the test character in. Net48 test projects link this file too; the first call's plugin
+ * assemblies get their packet handlers registered, as the bot's start does.
  */
 using RSBot.Core;
 using RSBot.Core.Network.Handler.Agent.Character;
@@ -27,7 +28,7 @@ public static class GameFixture
     }
 
     /// <summary>The core started, connected and in game as the world's first character.</summary>
-    public static void InGame()
+    public static void InGame(params System.Reflection.Assembly[] plugins)
     {
         lock (Sync)
         {
@@ -35,12 +36,12 @@ public static class GameFixture
             {
                 var media = Path.Combine(RepoRoot, "stubs", "Media");
                 Environment.SetEnvironmentVariable("RSBOT_MEDIA", media);
-                Kernel.BasePath = Directory.CreateTempSubdirectory().FullName;
+                Kernel.BasePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
                 Server = new GameServer.Server(GameServer.World.Load(Path.Combine(RepoRoot, "stubs", "GameServer", "world.json"), media));
                 Server.World.FatigueIntervalSeconds = 1;
                 Server.Start(0);
                 Environment.SetEnvironmentVariable("RSBOT_GAME_PORT", Server.Port.ToString());
-                Kernel.Initialize();
+                Kernel.Initialize(plugins);
             }
             if (Game.Ready && Network.GameConnection.Connected)
                 return;
