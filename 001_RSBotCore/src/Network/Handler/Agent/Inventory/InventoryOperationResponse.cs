@@ -2,6 +2,8 @@
  * Applies the inventory replies, 0xB034: byte result (1 done), byte operation, then by operation:
  * SP_PICK_ITEM: byte slot, [int 0 for client types after China], uint item id, ushort amount —
  *   the item now lies in that slot.
+ * SP_UPDATE_SLOT (64): the same fields; item id 0 or amount 0 empties the slot (an NPC talk's exchange,
+ *   an item used up).
  * A mall purchase (24) is rewritten into SP_PICK_ITEM by the item-mall hook before it gets here.
  * Fires OnInventoryUpdate after any applied change.
  */
@@ -25,6 +27,7 @@ internal sealed partial class InventoryOperationResponse : IPacketHandler
         switch ((InventoryOperation)packet.ReadByte())
         {
             case InventoryOperation.SP_PICK_ITEM:
+            case InventoryOperation.SP_UPDATE_SLOT:
                 var slot = packet.ReadByte();
                 if (Game.ClientType > ClientType.China)
                     packet.ReadInt();
