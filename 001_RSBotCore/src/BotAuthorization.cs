@@ -116,7 +116,7 @@ public static partial class BotAuthorization
     {
         try
         {
-            var overrideUrl = ProductionApiBase;
+            var overrideUrl = Kernel.AuthApiBase ?? ProductionApiBase;
             if (!Uri.TryCreate(overrideUrl, UriKind.Absolute, out var uri) ||
                 (uri.Scheme != Uri.UriSchemeHttps && !(uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback)))
             {

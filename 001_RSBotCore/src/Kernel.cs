@@ -2,7 +2,8 @@
  * The core's start and the bot's state. Initialize loads the game data from the media folder,
  * registers every packet handler and hook, starts the components and the tick that fires OnTick;
  * Connect opens the game connection. Settings come from the environment: RSBOT_MEDIA (media
- * folder), RSBOT_GAME_HOST and RSBOT_GAME_PORT (the game server, 127.0.0.1:15779 by default).
+ * folder), RSBOT_GAME_HOST and RSBOT_GAME_PORT (the game server, 127.0.0.1:15779 by default),
+ * RSBOT_AUTH_API (the licence server's API base; unset means the production address).
  */
 using RSBot.Core.Client;
 using RSBot.Core.Event;
@@ -21,6 +22,7 @@ public static partial class Kernel
     public static string MediaPath => Environment.GetEnvironmentVariable("RSBOT_MEDIA") ?? Path.Combine(BasePath, "Media");
     public static string GameHost => Environment.GetEnvironmentVariable("RSBOT_GAME_HOST") ?? "127.0.0.1";
     public static int GamePort => int.TryParse(Environment.GetEnvironmentVariable("RSBOT_GAME_PORT"), out var port) ? port : 15779;
+    public static string AuthApiBase => Environment.GetEnvironmentVariable("RSBOT_AUTH_API");
 
     public static void Initialize(System.Reflection.Assembly[] plugins = null)
     {
