@@ -14,6 +14,7 @@ namespace RSBot.Core.Tests;
 public static class GameFixture
 {
     private static readonly object Sync = new();
+    private static bool _initialized;
     public static GameServer.Server Server { get; private set; }
 
     public static string RepoRoot
@@ -27,20 +28,33 @@ public static class GameFixture
         }
     }
 
+    /// <summary>The game server stand-in on a free port (RSBOT_GAME_PORT) with the stub media (RSBOT_MEDIA).</summary>
+    public static GameServer.Server StartServer()
+    {
+        lock (Sync)
+        {
+            if (Server != null)
+                return Server;
+            var media = Path.Combine(RepoRoot, "stubs", "Media");
+            Environment.SetEnvironmentVariable("RSBOT_MEDIA", media);
+            Server = new GameServer.Server(GameServer.World.Load(Path.Combine(RepoRoot, "stubs", "GameServer", "world.json"), media));
+            Server.World.FatigueIntervalSeconds = 1;
+            Server.Start(0);
+            Environment.SetEnvironmentVariable("RSBOT_GAME_PORT", Server.Port.ToString());
+            return Server;
+        }
+    }
+
     /// <summary>The core started, connected and in game as the world's first character.</summary>
     public static void InGame(params System.Reflection.Assembly[] plugins)
     {
         lock (Sync)
         {
-            if (Server == null)
+            if (!_initialized)
             {
-                var media = Path.Combine(RepoRoot, "stubs", "Media");
-                Environment.SetEnvironmentVariable("RSBOT_MEDIA", media);
+                _initialized = true;
+                StartServer();
                 Kernel.BasePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-                Server = new GameServer.Server(GameServer.World.Load(Path.Combine(RepoRoot, "stubs", "GameServer", "world.json"), media));
-                Server.World.FatigueIntervalSeconds = 1;
-                Server.Start(0);
-                Environment.SetEnvironmentVariable("RSBOT_GAME_PORT", Server.Port.ToString());
                 Kernel.Initialize(plugins);
             }
             if (Game.Ready && Network.GameConnection.Connected)
