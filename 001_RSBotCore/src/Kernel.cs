@@ -15,7 +15,20 @@ public static partial class Kernel
     private static Timer _tick;
 
     public static string BasePath { get; set; } = AppDomain.CurrentDomain.BaseDirectory;
-    public static string Profile { get; set; } = "Default";
+    private static string _profile = "Default";
+
+    /// <summary>The profile whose accounts and settings are used; a change fires OnProfileChanged.</summary>
+    public static string Profile
+    {
+        get => _profile;
+        set
+        {
+            if (_profile == value)
+                return;
+            _profile = value;
+            EventManager.FireEvent("OnProfileChanged");
+        }
+    }
     public static Bot Bot { get; } = new();
 
     public static string MediaPath => Environment.GetEnvironmentVariable("RSBOT_MEDIA") ?? Path.Combine(BasePath, "Media");
