@@ -97,10 +97,11 @@ public sealed class Reader(byte[] payload)
 
 public sealed partial class Session
 {
-    private static readonly Dictionary<ushort, MethodInfo> Handlers = typeof(Session)
+    /// <summary>An opcode may have several answers (0x7034 per operation type); each reads the request afresh.</summary>
+    private static readonly ILookup<ushort, MethodInfo> Handlers = typeof(Session)
         .GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
         .Where(m => m.GetCustomAttribute<OpcodeAttribute>() != null)
-        .ToDictionary(m => m.GetCustomAttribute<OpcodeAttribute>().Opcode);
+        .ToLookup(m => m.GetCustomAttribute<OpcodeAttribute>().Opcode);
 
     private readonly Server _server;
     private readonly TcpClient _client;
@@ -152,7 +153,7 @@ public sealed partial class Session
                 if (!ReadExactly(payload))
                     break;
                 var opcode = BitConverter.ToUInt16(header, 2);
-                if (!Handlers.TryGetValue(opcode, out var handler))
+                if (!Handlers.Contains(opcode))
                 {
                     Console.WriteLine($"Game server: no answer for 0x{opcode:X4}");
                     continue;
@@ -160,7 +161,8 @@ public sealed partial class Session
                 try
                 {
                     lock (World)
-                        handler.Invoke(this, [new Reader(payload)]);
+                        foreach (var handler in Handlers[opcode])
+                            handler.Invoke(this, [new Reader(payload)]);
                 }
                 catch (TargetInvocationException e)
                 {
