@@ -35,6 +35,8 @@ public sealed class Item
     public byte Slot { get; set; }
     public string Code { get; set; }
     public ushort Amount { get; set; }
+    /// <summary>Durability lost, in percent; a smith repairs it (Session.Shop.cs).</summary>
+    public byte Wear { get; set; }
 }
 
 public sealed class Level

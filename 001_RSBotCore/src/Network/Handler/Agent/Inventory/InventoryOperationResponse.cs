@@ -30,6 +30,8 @@ internal sealed partial class InventoryOperationResponse : IPacketHandler
                     packet.ReadInt();
                 player.Inventory.SetItem(slot, Game.ReferenceManager.GetRefItem(packet.ReadUInt()), packet.ReadUShort());
                 break;
+            case var operation when ApplyNpcOperation(player, operation, packet): // InventoryOperationResponse.Npc.cs
+                break;
             default:
                 return;
         }
