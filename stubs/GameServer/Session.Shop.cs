@@ -2,7 +2,7 @@
  * Stand-in for the game server: the town NPCs' windows — the shop, the smith's repair, the storage
  * and the guild storage — on the world's gold, bag, storage and guild storage. Layouts and error
  * numbers as the bot states them (001_RSBotCore Components/ShoppingManager.Window.cs):
- * 0x7046 talk (option 1 opens the shop; other options just open the talk) -> 0xB046;
+ * 0x7046 talk with option 1 (the shop) -> 0xB046;
  * 0x703C / 0x7250 storage / guild storage open -> 0x3049 / 0x3255 contents, then 0xB03C / 0xB250;
  * 0x703E repair all -> 0x304E gold, 0xB03E; 0x7034 buy, sell, storage moves and gold -> 0x304E, 0xB034.
  * Rules: the NPC is the selected one, within TalkRange, with that window open; shops are NPCs with a
@@ -35,7 +35,7 @@ public sealed partial class World
 
 public sealed partial class Session
 {
-    private enum Window { Talk, Shop, Storage, Guild }
+    private enum Window { Shop, Storage, Guild }
 
     private Npc _windowNpc;
     private Window _window;
@@ -44,10 +44,11 @@ public sealed partial class Session
     private void Talk(Reader reader)
     {
         var npc = Selected(reader.UInt());
-        var shop = reader.Byte() == 1;
-        ushort error = npc == null ? (ushort)1 : Far(npc) ? (ushort)2 : shop && !World.ShopTabs(npc.Code).Any(t => t.Count > 0) ? (ushort)8 : (ushort)0;
+        if (reader.Byte() != 1)
+            return;
+        ushort error = npc == null ? (ushort)1 : Far(npc) ? (ushort)2 : !World.ShopTabs(npc.Code).Any(t => t.Count > 0) ? (ushort)8 : (ushort)0;
         if (error == 0)
-            (_windowNpc, _window) = (npc, shop ? Window.Shop : Window.Talk);
+            (_windowNpc, _window) = (npc, Window.Shop);
         Reply(0xB046, error);
     }
 
@@ -101,9 +102,8 @@ public sealed partial class Session
             11 or 12 or 32 or 33 => MoveGold(operation, reader.ULong(), reader.UInt(), reply),
             _ => ushort.MaxValue
         };
-        if (error == ushort.MaxValue)
-            Console.WriteLine($"Game server: no answer for 0x7034 operation {operation}");
-        else
+        // The other operations have their own answers (Session.Mall.cs).
+        if (error != ushort.MaxValue)
             Send(0xB034, error == 0 ? reply : new Writer().Byte(2).UShort(error));
     }
 
