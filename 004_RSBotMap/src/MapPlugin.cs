@@ -38,6 +38,11 @@ public sealed class MapPlugin
             var picked = Picked()?.UniqueId;
             var npcs = SpawnManager.GetEntities<SpawnedNpcNpc>().Where(n => n.Record != null)
                 .OrderBy(n => n.Movement.Source.DistanceToPlayer()).ToList();
+            // Rebuilt only when an NPC or a distance in metres changed, so a click is not lost.
+            var signature = string.Join("|", npcs.Select(n => $"{n.UniqueId}:{n.Movement.Source.DistanceToPlayer():0}"));
+            if (Equals(list.Tag, signature))
+                return;
+            list.Tag = signature;
             list.BeginUpdate();
             list.Items.Clear();
             foreach (var npc in npcs)
