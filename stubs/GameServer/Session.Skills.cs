@@ -3,12 +3,13 @@
  * a potion merchant, skills and masteries taken down with its potions, and the return scroll.
  * A skill needs the level below it known, its masteries' levels and its SP (0x70A1 -> 0xB0A1); a
  * mastery level costs MasteryCost SP and cannot pass the character's level (0x70A2 -> 0xB0A2).
- * A potion merchant's talk (0x7046 on the selected NPC -> 0xB046) has option 5, asked twice: the
- * offer (0x30D3), then ten hearts make one potion, as often as the hearts go (0x30D5); option 6
- * opens the take-down (0x3204), where one potion takes one skill level (0x7222 -> 0xB202) or one
- * mastery level (0x7223 -> 0xB203) down and gives its SP back; a mastery keeps the level its known
- * skills need. Items change by 0xB034 SP_UPDATE_SLOT (64), SP by 0x304E kind 2. A return scroll
- * (0x704C -> 0xB04C) sends the character to the first town of RefRegion.txt (0x34B5).
+ * A potion merchant's talk (0x7046 on the selected NPC with option 10, the hearts a potion takes ->
+ * 0xB046) has option 5, asked twice: the offer (0x30D3), then ten hearts make one potion, as often
+ * as the hearts go (0x30D5); option 6 opens the take-down (0x3204), where one potion takes one
+ * skill level (0x7222 -> 0xB202) or one mastery level (0x7223 -> 0xB203) down and gives its SP
+ * back; a mastery keeps the level its known skills need. Items change by 0xB034 SP_UPDATE_SLOT (64),
+ * SP by 0x304E kind 2. A return scroll (0x704C -> 0xB04C) sends the character to the first town of
+ * RefRegion.txt (0x34B5).
  * Errors: 1 unknown, 2 not now, 3 mastery level, 4 not enough SP, 5 no such item.
  */
 namespace GameServer;
@@ -94,7 +95,8 @@ public sealed partial class Session
     private void TalkPotionMerchant(Reader reader)
     {
         var id = reader.UInt();
-        reader.Byte();
+        if (reader.Byte() != 10)
+            return;
         _potionTalk = SelectedNpc?.UniqueId == id && SelectedNpc.Code.Contains("_POTION") ? SelectedNpc : null;
         _talkStep = 0;
         Send(0xB046, _potionTalk != null ? new Writer().Byte(1) : new Writer().Byte(2).UShort(2));

@@ -61,7 +61,7 @@ public class SkillsTests
             c.Skills = [101, 202, 211];
             c.Masteries = [new() { Id = 257, Value = 10 }, new() { Id = 258, Value = 2 }, new() { Id = 259, Value = 0 }];
             c.Inventory.RemoveAll(i => i.Code.StartsWith("ITEM_QSP"));
-            c.Inventory.Add(new GameServer.Item { Slot = 15, Code = SkillDown.HeartCode, Amount = 57 });
+            c.Inventory.Add(new GameServer.Item { Slot = 20, Code = SkillDown.HeartCode, Amount = 57 });
             change(c);
         }
         GameConnection.Disconnect();
