@@ -49,9 +49,9 @@ internal sealed class Main : UserControl
 
         var side = new Panel { Dock = DockStyle.Right, Width = 270 };
         side.Controls.Add(Group("Learn", 4, 160, _checkLearn, _checkBotStopped, _labelSkillPoints, ComboMastery, _buttonMastery));
-        side.Controls.Add(Group("Skill down", 170, 110, _checkSkillDown, _checkLowerMastery,
+        side.Controls.Add(Group("Skill down", 170, 136, _checkSkillDown, _checkLowerMastery,
             new SDUI.Controls.Label { Text = "Back to town at hearts:", AutoSize = true }, _numHearts));
-        side.Controls.Add(Group("Resurrection skill (Trace)", 286, 60, ComboResurrection));
+        side.Controls.Add(Group("Resurrection skill (Trace)", 312, 60, ComboResurrection));
         Controls.Add(trees);
         Controls.Add(side);
 

@@ -56,6 +56,7 @@ internal sealed class MasteryLearnResponse : IPacketHandler
             return;
 
         var mastery = SetMastery(packet.ReadUInt(), packet.ReadByte());
+        Log.Notify($"Mastery [{mastery.Record?.Name ?? mastery.Id.ToString()}] learned: lv.{mastery.Level}.");
         EventManager.FireEvent("OnLearnSkillMastery", mastery);
     }
 
