@@ -41,7 +41,10 @@ public sealed partial class Session
 
         _loginUtc = DateTime.UtcNow;
         _fatigue = new Timer(_ => SendFatigue(), null, 0, World.FatigueIntervalSeconds * 1000);
+        Entered();
     }
+
+    partial void Entered();
 
     private void SendCharacterData()
     {

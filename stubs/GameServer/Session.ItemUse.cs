@@ -1,0 +1,40 @@
+/*
+ * Stand-in for the game server: using an item of the bag, 0x704C: byte slot, the item's type id
+ * (an int or a ushort, by the client type). Answer 0xB04C (layout in the bot's ItemUseResponse.cs).
+ * ItemUses says what an item does, by the start of its code; other items are not usable here (3).
+ * A resurrection scroll brings the dead character back (0x3017).
+ */
+namespace GameServer;
+
+public sealed partial class Session
+{
+    /// <summary>Item code start -> using it: the refusal, or 0 after it was used.</summary>
+    private static readonly Dictionary<string, Func<Session, ushort>> ItemUses = new()
+    {
+        ["ITEM_ETC_SCROLL_RESURRECTION"] = s =>
+        {
+            if (!s.Character.Dead)
+                return 2;
+            s.World.SetDead(s.Character.Name, false);
+            return 0;
+        }
+    };
+
+    [Opcode(0x704C)]
+    private void UseItem(Reader reader)
+    {
+        var slot = reader.Byte();
+        var item = Character.Inventory.FirstOrDefault(i => i.Slot == slot && i.Amount > 0);
+        var use = item == null ? null : ItemUses.Keys.FirstOrDefault(k => item.Code.StartsWith(k));
+        var refusal = item == null ? (ushort)1 : use == null ? (ushort)3 : ItemUses[use](this);
+        if (refusal != 0)
+        {
+            Send(0xB04C, new Writer().Byte(2).UShort(refusal));
+            return;
+        }
+        item.Amount--;
+        Send(0xB04C, new Writer().Byte(1).Byte(item.Slot).UShort(item.Amount));
+        if (item.Amount == 0)
+            Character.Inventory.Remove(item);
+    }
+}
