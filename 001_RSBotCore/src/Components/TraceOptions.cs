@@ -15,8 +15,6 @@ namespace RSBot.Core.Components;
 
 public static class TraceOptions
 {
-    public const string ResurrectionScroll = "ITEM_ETC_SCROLL_RESURRECTION";
-
     private static int _resurrecting;
     private static DateTime _nextResurrect;
 
@@ -62,7 +60,8 @@ public static class TraceOptions
         var me = Game.Player;
         if (me == null || me.UniqueId != uniqueId || state != LifeState.Dead || !PlayerConfig.Get("RSBot.Trace.ReviveScroll", false))
             return;
-        var scroll = me.Inventory.GetNormalPartItems(i => i.Record?.CodeName.StartsWith(ResurrectionScroll) == true).FirstOrDefault();
+        // a resurrection scroll: type ids 3, 3, 3, 6
+        var scroll = me.Inventory.GetNormalPartItems(i => i.Record is { TypeID1: 3, TypeID2: 3, TypeID3: 3, TypeID4: 6 }).FirstOrDefault();
         if (scroll == null)
         {
             Log.Warn("Dead, and no resurrection scroll in the bag.");
