@@ -19,6 +19,15 @@ public class Label : System.Windows.Forms.Label
 {
     /// <summary>Kept only: this stand-in draws plain text.</summary>
     public bool ApplyGradient { get; set; }
+
+    /// <summary>Wraps at MaximumSize's width, as Windows Forms does for an AutoSize label (Mono does not).</summary>
+    public override Size GetPreferredSize(Size proposedSize)
+    {
+        if (MaximumSize.Width <= 0)
+            return base.GetPreferredSize(proposedSize);
+        var size = TextRenderer.MeasureText(Text, Font, new Size(MaximumSize.Width - Padding.Horizontal, int.MaxValue), TextFormatFlags.WordBreak);
+        return new Size(System.Math.Min(size.Width + Padding.Horizontal, MaximumSize.Width), size.Height + Padding.Vertical);
+    }
 }
 
 public class CheckBox : System.Windows.Forms.CheckBox

@@ -120,7 +120,7 @@ public static class GameTrace
                 return;
             }
 
-            Log.Notify($"Trace of {Target} ended: {ActionResponse.ReasonText(reason)}.");
+            Log.Notify($"Trace of {Target} {(_state == TraceState.Requesting ? "refused" : "ended")}: {ActionResponse.ReasonText(reason)}.");
             if (_tries >= MaxTries)
             {
                 Log.Warn($"Trace of {Target} given up after {MaxTries} tries in a row.");
