@@ -29,7 +29,7 @@ public static class GameTrace
     public const int MaxTries = 5;
 
     /// <summary>Pause between two tries, and how long a request waits for its answer.</summary>
-    internal static TimeSpan RetryPause = TimeSpan.FromSeconds(1), AnswerTimeout = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan RetryPause = TimeSpan.FromSeconds(1), AnswerTimeout = TimeSpan.FromSeconds(5);
 
     private static readonly object Sync = new();
     private static TraceState _state;

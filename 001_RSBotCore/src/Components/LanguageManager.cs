@@ -29,7 +29,7 @@ public static class LanguageManager
                 if (line.StartsWith("[") && line.TrimEnd().EndsWith("]"))
                     section = line.Trim().Trim('[', ']');
                 else if (split > 0)
-                    texts[section + "/" + line.Substring(0, split).Trim()] = line.Substring(split + 1).Replace("\\n", "\n");
+                    texts[section + "/" + line.Substring(0, split).Trim()] = line.Substring(split + 1);
             }
             return _texts = texts;
         }
