@@ -2,7 +2,9 @@
  * Does a host's part for the core: loads the media (RSBOT_MEDIA), starts the core, connects to the
  * game server (RSBOT_GAME_HOST/RSBOT_GAME_PORT), logs in and prints what the core then knows: the
  * character, its fatigue, the item-mall products read from the media, the auto-buy refused for
- * want of the licence, and a manual mall purchase whose reply passes the mall hook.
+ * want of the licence, and a manual mall purchase whose reply passes the mall hook; last, a licence
+ * sign-in at RSBOT_AUTH_API (the local stand-in, http://127.0.0.1:5080/api, unless set) and the
+ * bot's start, both refused.
  * Usage: CoreExample [username password character]
  */
 using RSBot.Core;
@@ -52,4 +54,11 @@ Console.WriteLine(reply == null ? "Manual purchase: no reply"
     : $"Manual purchase of {buy.Name}: refused, {BitConverter.ToString(reply)}");
 Thread.Sleep(200);
 Console.WriteLine($"Gold: {player.Gold}");
+
+Environment.SetEnvironmentVariable("RSBOT_AUTH_API", Kernel.AuthApiBase ?? "http://127.0.0.1:5080/api");
+if (!BotAuthorization.Initialize(out var licenceError))
+    Console.WriteLine("Licence setup: " + licenceError);
+var signIn = await BotAuthorization.LoginAsync(login[0], login[1], remember: false);
+Console.WriteLine(signIn.Success ? "Licence sign-in: signed in" : $"Licence sign-in refused ({signIn.FailureKind}): {signIn.Message}");
+Console.WriteLine(Kernel.Bot.Start() ? "Bot started" : "Bot start refused: " + BotAuthorization.LastError);
 return 0;

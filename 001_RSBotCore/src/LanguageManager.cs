@@ -3,7 +3,7 @@
  * bot's folder, if there is one: "[Section]" lines, then "Key=Text" lines (keys before any section
  * are the general ones GetLang reads). A key the file lacks gives the fallback (GetLang: the key).
  */
-namespace RSBot.Core.Components;
+namespace RSBot.Core;
 
 public static class LanguageManager
 {
