@@ -191,25 +191,6 @@ public sealed partial class Session
         Send(0xB203, new Writer().Byte(1).UInt(mastery.Id).Byte(level));
     }
 
-    [Opcode(0x704C)]
-    private void UseItem(Reader reader)
-    {
-        var slot = reader.Byte();
-        var item = Character.Inventory.FirstOrDefault(i => i.Slot == slot);
-        if (item == null || !item.Code.StartsWith("ITEM_ETC_SCROLL_RETURN"))
-        {
-            Send(0xB04C, new Writer().Byte(2).UShort(5));
-            return;
-        }
-
-        if (--item.Amount == 0)
-            Character.Inventory.Remove(item);
-        Send(0xB04C, new Writer().Byte(1).Byte(slot).UShort(item.Amount));
-        var town = World.Rows("RefRegion.txt").First(r => r[3] == "1");
-        Character.Position = new Place { Region = ushort.Parse(town[1]), X = 960, Y = 960 };
-        Send(0x34B5, new Writer().Position(Character.Position));
-    }
-
     private int Count(string code) => Character.Inventory.Where(i => i.Code == code).Sum(i => i.Amount);
 
     /// <summary>Adds to or takes from the item's stack (a new one in the first free slot) and tells the bot.</summary>
