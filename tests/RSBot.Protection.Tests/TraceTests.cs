@@ -206,7 +206,7 @@ public class TraceTests
         GameFixture.Until(() => Game.Player.Berserk);
 
         World.SetDead("Jalle", true);
-        GameFixture.Until(() => Game.Player.Inventory.GetItemAt(15)?.Amount == 2);
+        GameFixture.Until(() => Game.Player.Inventory.GetItemAt(21)?.Amount == 2);
         Assert.Equal(LifeState.Alive, Game.Player.State.LifeState);
 
         World.Teleports[0].From = World.Characters[0].Position;
