@@ -1,6 +1,6 @@
 /*
  * The bot's main window: one tab per plugin view, the log, and a status line with the connection
- * and the character.
+ * and the character. Closing it writes the character's settings.
  */
 using RSBot.Core;
 using RSBot.Core.Network;
@@ -34,6 +34,8 @@ internal sealed class MainForm : Form
                     _log.TopIndex = _log.Items.Count - 1;
                 }));
         };
+        // Views set settings without writing them; they are written when the window closes.
+        FormClosing += (_, _) => PlayerConfig.Save();
         _timer.Tick += (_, _) => _status.Text = StatusText();
         _timer.Start();
     }
