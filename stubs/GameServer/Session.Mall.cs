@@ -37,7 +37,8 @@ public sealed partial class Session
             return;
         }
 
-        var amount = ushort.Parse(scrap[4]);
+        // A package of Data 0 (the premium ticket) holds one item.
+        var amount = Math.Max((ushort)1, ushort.Parse(scrap[4]));
         var price = ulong.Parse(World.ItemRow(scrap[3])[10]) * amount;
         var free = Enumerable.Range(13, Math.Max(0, Character.Capacity - 13)).Where(s => Character.Inventory.All(i => i.Slot != s))
             .DefaultIfEmpty(-1).First();

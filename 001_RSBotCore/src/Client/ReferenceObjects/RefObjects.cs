@@ -37,7 +37,8 @@ public sealed class RefObjItem : RefObjCommon
     public ulong Price { get; set; }
     public bool IsTrading { get; set; }
     public string IconFile { get; set; }
-    public bool IsStackable => MaxStack > 1;
+    /// <summary>Expendables (type 3, 3) stack in the bag, even those whose stack holds one.</summary>
+    public bool IsStackable => TypeID1 == 3 && TypeID2 == 3;
     public bool IsAmmunition => TypeID2 == 3 && TypeID3 == 4;
 }
 
