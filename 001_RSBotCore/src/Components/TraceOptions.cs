@@ -5,7 +5,6 @@
  * the dead of the leader list and/or everybody nearby resurrected (TraceCommands.ResurrectNow). AttackMode and the
  * follow settings are read by the Training botbase, which this program does not have.
  */
-using RSBot.Core.Client;
 using RSBot.Core.Event;
 using RSBot.Core.Network;
 using RSBot.Core.Objects;
@@ -67,14 +66,7 @@ public static class TraceOptions
             Log.Warn("Dead, and no resurrection scroll in the bag.");
             return;
         }
-        // 0x704C: byte slot, the item's type id (an int for client types after Europe, else a ushort).
-        var packet = new Packet(0x704C);
-        packet.WriteByte(scroll.Slot);
-        if (Game.ClientType > ClientType.Europe)
-            packet.WriteInt(scroll.Record.Tid);
-        else
-            packet.WriteUShort(scroll.Record.Tid);
-        PacketManager.SendPacket(packet, PacketDestination.Server);
+        me.UseItem(scroll);
         Log.Notify("Dead: using a resurrection scroll.");
     }
 

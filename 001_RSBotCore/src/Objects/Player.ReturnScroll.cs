@@ -1,6 +1,7 @@
 /*
- * The character's way back to town: using a return scroll of the bag (item use 0x704C, answered by
- * 0xB04C); the server then sends the character to its town (0x34B5).
+ * Using an item of the bag (0x704C: byte slot, the item's type id, an int for client types after
+ * Europe, else a ushort; answered by 0xB04C), and the character's way back to town with a return
+ * scroll; the server then sends the character to its town (0x34B5).
  */
 using RSBot.Core.Client;
 using RSBot.Core.Network;
@@ -24,13 +25,19 @@ public sealed partial class Player
             return;
         }
 
-        var packet = new Packet(0x704C);
-        packet.WriteByte(scroll.Slot);
-        if (Game.ClientType > ClientType.Europe)
-            packet.WriteInt(scroll.Record.Tid);
-        else
-            packet.WriteUShort(scroll.Record.Tid);
         Teleportation.IsTeleporting = true;
+        UseItem(scroll);
+    }
+
+    /// <summary>Sends the use of a bag item without waiting for the answer.</summary>
+    public void UseItem(InventoryItem item)
+    {
+        var packet = new Packet(0x704C);
+        packet.WriteByte(item.Slot);
+        if (Game.ClientType > ClientType.Europe)
+            packet.WriteInt(item.Record.Tid);
+        else
+            packet.WriteUShort(item.Record.Tid);
         PacketManager.SendPacket(packet, PacketDestination.Server);
     }
 }
