@@ -25,8 +25,9 @@ public sealed partial class Session
         var packageId = reader.UInt();
 
         var groupCode = World.Rows("RefShopGroup.txt").FirstOrDefault(r => r[2] == group.ToString())?[3];
+        var known = World.Rows("RefShop.txt").Select(r => r[3]).ToList();
         var shops = World.Rows("RefMappingShopGroup.txt").Where(r => r[2] == groupCode).Select(r => r[3])
-            .Where(s => World.Rows("RefShop.txt").Any(r => r[3] == s)).ToList();
+            .Where(known.Contains).ToList();
         var tabs = shop < shops.Count ? World.Rows("RefShopTab.txt").Where(r => r[4] == shops[shop]).Select(r => r[3]).ToList() : [];
         var sold = tab < tabs.Count && World.Rows("RefShopGoods.txt").Any(r => r[2] == tabs[tab] && r[3] == package && r[4] == slot.ToString());
         var scrap = World.Rows("RefScrapOfPackageItem.txt").FirstOrDefault(r => r[2] == package);
