@@ -17,17 +17,25 @@ public static partial class ShoppingManager
         var npc = SpawnManager.GetEntities<SpawnedNpcNpc>().Where(n => n.Record?.CodeName == npcCodeName)
             .OrderBy(n => n.Movement.Source.DistanceToPlayer()).FirstOrDefault();
         if (npc != null)
-            Select(npc);
+            Select(npc, out _);
     }
 
-    internal static bool Select(SpawnedNpc npc)
+    /// <summary>Selects the NPC; refusal is the server's error code, 0 when it did not refuse.</summary>
+    internal static bool Select(SpawnedNpc npc, out ushort refusal)
     {
+        ushort error = 0;
         var packet = new Packet(0x7045);
         packet.WriteUInt(npc.UniqueId);
-        var callback = new AwaitCallback(response => response.ReadByte() == 1 && response.ReadUInt() == npc.UniqueId
-            ? AwaitCallbackResult.Success : AwaitCallbackResult.Fail, 0xB045);
+        var callback = new AwaitCallback(response =>
+        {
+            if (response.ReadByte() == 1)
+                return response.ReadUInt() == npc.UniqueId ? AwaitCallbackResult.Success : AwaitCallbackResult.Fail;
+            error = response.ReadUShort();
+            return AwaitCallbackResult.Fail;
+        }, 0xB045);
         PacketManager.SendPacket(packet, PacketDestination.Server, callback);
         callback.AwaitResponse(3000);
+        refusal = error;
         if (callback.IsCompleted)
             Game.SelectedEntity = npc;
         return callback.IsCompleted;

@@ -45,8 +45,6 @@ public static partial class ShoppingManager
     public static SpawnedNpcNpc WindowNpc { get; private set; }
 
     /// <summary>The error of the last refused NPC select (0x7045).</summary>
-    internal static ushort SelectRefusal { get; set; }
-
     public static bool IsStorageNpc(SpawnedNpc npc) => Code(npc).Contains("_WAREHOUSE");
 
     public static bool IsGuildStorageNpc(SpawnedNpc npc) => Code(npc).Contains("_GUILD_STORAGE");
@@ -62,9 +60,8 @@ public static partial class ShoppingManager
         if (Game.Player == null || npc == null)
             return "Not in game.";
         CloseWindow();
-        SelectRefusal = 0;
-        if (!Select(npc))
-            return SelectRefusal == 0 ? "No answer from the game server." : Refusal(SelectRefusal);
+        if (!Select(npc, out var refusal))
+            return refusal == 0 ? "No answer from the game server." : Refusal(refusal);
 
         var (request, reply) = kind switch { NpcWindowKind.Shop => (0x7046, 0xB046), NpcWindowKind.Storage => (0x703C, 0xB03C), _ => (0x7250, 0xB250) };
         var packet = new Packet((ushort)request);

@@ -1,23 +1,10 @@
 /*
  * What the NPC talk replies (layouts in Components/ShoppingManager.Talk.cs) tell the NPC window:
- * 0xB045 select refused: byte 2, ushort error — kept as the reason the window did not open.
  * 0xB04B talk closed: the window's talk is over, whoever closed it.
  */
 using RSBot.Core.Components;
 
 namespace RSBot.Core.Network.Handler.Agent.Npc;
-
-internal sealed class NpcSelectResponse : IPacketHandler
-{
-    public ushort Opcode => 0xB045;
-    public PacketDestination Destination => PacketDestination.Client;
-
-    public void Invoke(Packet packet)
-    {
-        if (packet.ReadByte() == 2)
-            ShoppingManager.SelectRefusal = packet.ReadUShort();
-    }
-}
 
 internal sealed class NpcTalkClosedResponse : IPacketHandler
 {
