@@ -10,40 +10,73 @@ namespace garlaFenBot.Tests;
 
 public class BotStartTests
 {
-    /// <summary>Starts garlaFenBot.exe as the manager does and reads its report lines until it is in game or fails.</summary>
+    /// <summary>garlaFenBot.exe started as the manager does, for a profile of the stand-in's account with these character settings.</summary>
+    private sealed class Bot : IDisposable
+    {
+        private readonly string _folder;
+        private readonly NamedPipeServerStream _pipe;
+        private readonly StreamReader _reader;
+        private readonly Process _process;
+        private readonly StringBuilder _output = new();
+
+        public Bot(string password, string settings = "")
+        {
+            var server = GameFixture.StartServer();
+            var profile = "Test" + Guid.NewGuid().ToString("N");
+            _folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "User", profile);
+            Directory.CreateDirectory(_folder);
+            var json = $"[{{\"Username\":\"jalle\",\"Password\":\"{password}\",\"SelectedCharacter\":\"Jalle\"}}]";
+            File.WriteAllBytes(Path.Combine(_folder, "accounts.dat"), new Blowfish().Encode(Encoding.UTF8.GetBytes(json)));
+            File.WriteAllText(Path.Combine(_folder, "Jalle.rs"), settings);
+
+            _pipe = new NamedPipeServerStream(profile, PipeDirection.In);
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "garlaFenBot.exe")}\" --profile {profile} --manager-pipe {profile}")
+            { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["RSBOT_GAME_PORT"] = server.Port.ToString();
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            _pipe.WaitForConnection();
+            _reader = new StreamReader(_pipe);
+        }
+
+        public List<JsonElement> Lines { get; } = new();
+
+        /// <summary>The bot's log so far (its standard output).</summary>
+        public string Output
+        {
+            get { lock (_output) return _output.ToString(); }
+        }
+
+        /// <summary>Reads report lines until one meets the condition; false when the pipe ends or 30 s pass first.</summary>
+        public bool ReadUntil(Func<JsonElement, bool> condition)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            for (var read = _reader.ReadLineAsync(); read.Wait(Math.Max(0, (int)(deadline - DateTime.UtcNow).TotalMilliseconds)) && read.Result is { } line;
+                 read = _reader.ReadLineAsync())
+            {
+                Lines.Add(JsonDocument.Parse(line).RootElement.Clone());
+                if (condition(Lines[Lines.Count - 1]))
+                    return true;
+            }
+            return false;
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _pipe.Dispose();
+            Directory.Delete(_folder, true);
+        }
+    }
+
+    /// <summary>Report lines until the bot is in game with a fatigue reading, or fails.</summary>
     private static List<JsonElement> Run(string password)
     {
-        var server = GameFixture.StartServer();
-        var profile = "Test" + Guid.NewGuid().ToString("N");
-        var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "User", profile, "accounts.dat");
-        Directory.CreateDirectory(Path.GetDirectoryName(file));
-        var json = $"[{{\"Username\":\"jalle\",\"Password\":\"{password}\",\"SelectedCharacter\":\"Jalle\"}}]";
-        File.WriteAllBytes(file, new Blowfish().Encode(Encoding.UTF8.GetBytes(json)));
-
-        var lines = new List<JsonElement>();
-        using var pipe = new NamedPipeServerStream(profile, PipeDirection.In);
-        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "garlaFenBot.exe")}\" --profile {profile} --manager-pipe {profile}")
-        { UseShellExecute = false, RedirectStandardOutput = true };
-        start.EnvironmentVariables["RSBOT_GAME_PORT"] = server.Port.ToString();
-        using var bot = Process.Start(start);
-        try
-        {
-            pipe.WaitForConnection();
-            using var reader = new StreamReader(pipe);
-            while (reader.ReadLine() is { } line)
-            {
-                lines.Add(JsonDocument.Parse(line).RootElement.Clone());
-                var status = lines[lines.Count - 1].GetProperty("status").GetInt32();
-                if (status == 11 || status == 6 && lines[lines.Count - 1].GetProperty("fatigue").GetProperty("state").GetString() != "Unknown")
-                    break;
-            }
-        }
-        finally
-        {
-            bot.Kill();
-            Directory.Delete(Path.GetDirectoryName(file), true);
-        }
-        return lines;
+        using var bot = new Bot(password);
+        bot.ReadUntil(l => l.GetProperty("status").GetInt32() == 11
+            || l.GetProperty("status").GetInt32() == 6 && l.GetProperty("fatigue").GetProperty("state").GetString() != "Unknown");
+        return bot.Lines;
     }
 
     [Fact]
@@ -68,6 +101,25 @@ public class BotStartTests
         var last = Run("wrong").Last();
         Assert.Equal(11, last.GetProperty("status").GetInt32());
         Assert.Equal("Login refused: Wrong password.", last.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void LogsInAgainAfterALostConnectionAndTracesAgain()
+    {
+        var server = GameFixture.StartServer();
+        lock (server.World) server.World.Script.Clear();
+        using var bot = new Bot("secret", "RSBot.Party.Commands.ListenFromMaster=True");
+        Assert.True(bot.ReadUntil(l => l.GetProperty("status").GetInt32() == 6));
+        server.World.Say("Yuna", 2, "trace");
+        GameFixture.Until(() => bot.Output.Contains("Tracing Yuna."), 10000);
+
+        var port = server.Port;
+        server.Stop();
+        Assert.True(bot.ReadUntil(l => l.GetProperty("status").GetInt32() == 10));
+        var lost = bot.Output.Length;
+        server.Start(port);
+        Assert.True(bot.ReadUntil(l => l.GetProperty("status").GetInt32() == 6));
+        GameFixture.Until(() => bot.Output.Substring(lost).Contains("Tracing Yuna."), 10000);
     }
 
     [Fact]

@@ -44,7 +44,6 @@ public static partial class ShoppingManager
     /// <summary>The NPC whose window is open; null when none is.</summary>
     public static SpawnedNpcNpc WindowNpc { get; private set; }
 
-    /// <summary>The error of the last refused NPC select (0x7045).</summary>
     public static bool IsStorageNpc(SpawnedNpc npc) => Code(npc).Contains("_WAREHOUSE");
 
     public static bool IsGuildStorageNpc(SpawnedNpc npc) => Code(npc).Contains("_GUILD_STORAGE");
