@@ -130,6 +130,16 @@ public class NpcWindowTests
     }
 
     [Fact]
+    public void AWindowClosedDuringTheWalkOpensNoTalk()
+    {
+        var far = SpawnManager.GetEntities<SpawnedNpcNpc>().Where(NpcWindow.CanTalk).OrderBy(n => n.Movement.Source.DistanceToPlayer()).Last();
+        Talk(far.Record.CodeName, close: true);
+        GameFixture.Until(() => far.Movement.Source.DistanceToPlayer() <= NpcWindow.TalkRange);
+        Thread.Sleep(1000);
+        Assert.Null(ShoppingManager.WindowNpc);
+    }
+
+    [Fact]
     public void Vector3DropsTheHeight() => Assert.Equal(new PointF(1, 3), new Vector3(1, 2, 3).ToPointF());
 
     // --- The user's side: the plugin's view and the NPC window ----------------------------------
@@ -138,8 +148,9 @@ public class NpcWindowTests
 
     private static int Count(string name) => Game.Player.Inventory.GetItems(i => i.Record.GetRealName() == name).Sum(i => i.Amount);
 
-    /// <summary>Picks the NPC in the view, clicks Talk and waits until the window is ready.</summary>
-    private static NpcWindow Talk(string code)
+    /// <summary>Picks the NPC in the view, clicks Talk and waits until the window is ready, or
+    /// closes the window at once.</summary>
+    private static NpcWindow Talk(string code, bool close = false)
     {
         var name = Npc(code).Record.GetRealName();
         GameFixture.Until(() => OnUi(() => Find<ListView>(_view).Single().Items.Cast<ListViewItem>().Any(r => r.Text == name)));
@@ -147,9 +158,13 @@ public class NpcWindowTests
         {
             Find<ListView>(_view).Single().Items.Cast<ListViewItem>().First(r => r.Text == name).Selected = true;
             Buttons(_view).Single(b => b.Text == "Talk").PerformClick();
-            return Application.OpenForms.OfType<NpcWindow>().Single();
+            var opened = Application.OpenForms.OfType<NpcWindow>().Single();
+            if (close)
+                opened.BeginInvoke(opened.Close);
+            return opened;
         });
-        GameFixture.Until(() => OnUi(() => Find<Label>(window).Any(l => l.Text == "Ready.")), 15000);
+        if (!close)
+            GameFixture.Until(() => OnUi(() => Find<Label>(window).Any(l => l.Text == "Ready.")), 15000);
         return window;
     }
 

@@ -265,6 +265,13 @@ internal sealed class NpcWindow : UIWindowBase
                 Status(string.Format(L("NpcNotOpened", "Not opened: {0}"), error));
                 return;
             }
+            // A window closed during the walk or the open sent its close request before there was
+            // a talk to close, so the talk is closed here.
+            if (IsDisposed)
+            {
+                ShoppingManager.CloseWindow();
+                return;
+            }
 
             if (_kind == ShoppingManager.NpcWindowKind.Shop)
             {
