@@ -37,10 +37,10 @@ internal sealed class TeamDialog : Form
             existing.Items.Add(name);
         }
         existing.Items.Add("Nhóm mới…");
-        // With at least one real name, the first one is preselected; otherwise index 0 is the
-        // sentinel itself.
-        existing.SelectedIndex = existing.Items.Count > 1 ? 0 : existing.Items.Count - 1;
         existing.SelectedIndexChanged += (_, _) => newName.Enabled = existing.SelectedIndex == existing.Items.Count - 1;
+        // With at least one real name, the first one is preselected; otherwise index 0 is the
+        // sentinel itself, and the handler above enables the text box.
+        existing.SelectedIndex = existing.Items.Count > 1 ? 0 : existing.Items.Count - 1;
 
         var root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(10), ColumnCount = 2, RowCount = 3 };
         root.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));

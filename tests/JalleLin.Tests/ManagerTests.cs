@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
+using System.Windows.Forms;
 using JalleLin;
 using Xunit;
 
@@ -61,6 +62,18 @@ public sealed class ManagerTests : IDisposable
             Assert.Equal(id, session.GetProperty("AccountId").GetString());
             Assert.Contains("3", session.GetProperty("EndReason").GetString());
         }
+    }
+
+    [Fact]
+    public void TeamDialogTakesANewNameWhenNoTeamExistsYet()
+    {
+        using var dialog = new TeamDialog(new[] { " " });
+        dialog.Show();
+        var box = dialog.Controls[0].Controls.OfType<TextBox>().Single();
+        Assert.True(box.Enabled);
+        box.Text = " Farm ";
+        dialog.Controls[0].Controls.OfType<Button>().Single().PerformClick();
+        Assert.Equal("Farm", dialog.TeamName);
     }
 
     [Fact]
