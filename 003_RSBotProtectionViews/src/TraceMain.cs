@@ -480,7 +480,7 @@ public class TraceMain : SDUI.Controls.DoubleBufferedControl
 
     private void AddLeader()
     {
-        var dialog = new SDUI.Controls.InputDialog("Input", LanguageManager.GetLang("CharName"),
+        using var dialog = new SDUI.Controls.InputDialog("Input", LanguageManager.GetLang("CharName"),
             Lang("TraceEnterLeaderName", "Enter the name of the player"),
             SDUI.Controls.InputDialog.InputType.AlphaNumeric);
         if (dialog.ShowDialog(this) != DialogResult.OK)
