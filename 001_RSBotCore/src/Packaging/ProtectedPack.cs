@@ -232,7 +232,7 @@ public static class ProtectedPack
         // For example directory "Data\Scripts" and extension ".txt" give prefix "Data/Scripts/",
         // which matches "Data/Scripts/a.txt" but not "Data/Scripts/sub/b.txt", because a further
         // slash after the prefix excludes subfolders.
-        var prefix = NormalizeLookup(directory?.TrimEnd('/', '\\')).TrimEnd('/') + "/";
+        var prefix = NormalizeLookup(directory?.TrimEnd('/', '\\')) + "/";
         return Entries.Keys
             .Where(path => path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) &&
                           path.EndsWith(extension, StringComparison.OrdinalIgnoreCase) &&
