@@ -172,7 +172,7 @@ internal static class SkillTree
                 // a skill can be granted and reported learned without the answer packet
                 for (var retries = 0; result == LearnResult.NoAnswer && retries < 8; retries++)
                 {
-                    Thread.Sleep(SkillDownHeartsDefault);
+                    Thread.Sleep(100);
                     if (Game.Player.Skills.KnownSkills.Any(k => k.Id == next.ID))
                     {
                         result = LearnResult.Learned;
