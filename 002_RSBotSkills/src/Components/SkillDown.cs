@@ -39,7 +39,7 @@ internal static class SkillDown
         EventManager.SubscribeEvent("OnInventoryUpdate", CheckBackToTown);
     }
 
-    private static bool Enabled => PlayerConfig.Get<bool>("RSBot.Skills.checkSkillDown", false);
+    private static bool Enabled => PlayerConfig.Get<bool>(SkillTree.SkillDownEnabledKey, false);
 
     private static int Count(string code)
     {
@@ -49,7 +49,7 @@ internal static class SkillDown
     /// <summary>The learned skills ticked to remove. The upgrades leave first.</summary>
     private static List<SkillInfo> SkillsToRemove()
     {
-        var chosen = PlayerConfig.GetArray<string>("RSBot.Skills.RemoveSkills", ',').ToHashSet();
+        var chosen = PlayerConfig.GetArray<string>(SkillTree.RemoveSkillsKey, ',').ToHashSet();
         if (chosen.Count == 0 || Game.Player?.Skills?.KnownSkills is null)
             return new List<SkillInfo>();
 
@@ -75,7 +75,7 @@ internal static class SkillDown
 
             // Never below one potion's worth of hearts. A setting of 5 becomes 10, and the default
             // of 100 waits for enough hearts for 10 potions.
-            var threshold = Math.Max(HeartsPerPotion, PlayerConfig.Get<int>("RSBot.Skills.numSkillDownHearts", 100));
+            var threshold = Math.Max(HeartsPerPotion, PlayerConfig.Get<int>(SkillTree.SkillDownHeartsKey, SkillTree.SkillDownHeartsDefault));
             var hearts = Count(HeartCode);
             // The TickCount difference stays correct when the counter wraps, as long as the gap is
             // under about 24 days.
@@ -157,7 +157,7 @@ internal static class SkillDown
 
         var packet = new Packet(0x7046); // 28742
         packet.WriteUInt(selected.UniqueId);
-        packet.WriteByte((byte)HeartsPerPotion);
+        packet.WriteByte(HeartsPerPotion);
         var callback = new AwaitCallback(null, 0xB046); // 45126
         PacketManager.SendPacket(packet, PacketDestination.Server, callback);
         callback.AwaitResponse(3000);
@@ -252,10 +252,10 @@ internal static class SkillDown
     private static List<(MasteryInfo Mastery, byte TargetLevel)> MasteriesToLower()
     {
         var result = new List<(MasteryInfo, byte)>();
-        if (!PlayerConfig.Get<bool>("RSBot.Skills.checkSkillDownMastery", false) || Game.Player?.Skills?.Masteries is null)
+        if (!PlayerConfig.Get<bool>(SkillTree.SkillDownMasteryKey, false) || Game.Player?.Skills?.Masteries is null)
             return result;
 
-        var removed = PlayerConfig.GetArray<string>("RSBot.Skills.RemoveSkills", ',').ToHashSet();
+        var removed = PlayerConfig.GetArray<string>(SkillTree.RemoveSkillsKey, ',').ToHashSet();
         foreach (var mastery in Game.Player.Skills.Masteries.ToArray())
         {
             var chains = SkillTree.GroupsOf(mastery.Id).SelectMany(g => g.Chains).ToList();
