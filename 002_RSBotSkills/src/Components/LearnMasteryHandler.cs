@@ -11,8 +11,8 @@ internal class LearnMasteryHandler
         packet.WriteByte(1);
         
         // The callback goes in with the send, so the wait below can see the matching reply.
-        var awaitSelected = new AwaitCallback((AwaitCallbackPredicate)null!, 0xB0A2);
-        PacketManager.SendPacket(packet, PacketDestination.Server, awaitSelected);
-        awaitSelected.AwaitResponse(1000);
+        var awaitReply = new AwaitCallback(null, 0xB0A2);
+        PacketManager.SendPacket(packet, PacketDestination.Server, awaitReply);
+        awaitReply.AwaitResponse(1000);
     }
 }
