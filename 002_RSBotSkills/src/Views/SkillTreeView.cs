@@ -128,8 +128,7 @@ public sealed class SkillTreeView : TreeView
             var top = TopNode?.Name;
 
             // The ticked chains are stored under this view's setting key.
-            var keys = this._settingKey;
-            var ticked = PlayerConfig.GetArray<string>(keys, ',').ToHashSet();
+            var ticked = PlayerConfig.GetArray<string>(this._settingKey, ',').ToHashSet();
 
             // The theme is reapplied only when the scheme's back colour has changed since the last
             // fill.
@@ -146,12 +145,11 @@ public sealed class SkillTreeView : TreeView
             Nodes.Clear();
             foreach (var mastery in masteries)
             {
-                var record = mastery.Record;
-                var level = new TreeNode($"{record?.Name ?? mastery.Id.ToString()} Lv {mastery.Level}")
+                var masteryNode = new TreeNode($"{mastery.Record?.Name ?? mastery.Id.ToString()} Lv {mastery.Level}")
                 {
                     Name = $"m{mastery.Id}"
                 };
-                Nodes.Add(level);
+                Nodes.Add(masteryNode);
 
                 if (!groups.TryGetValue(mastery.Id, out var branches))
                     continue;
@@ -162,7 +160,7 @@ public sealed class SkillTreeView : TreeView
                     {
                         Name = $"g{mastery.Id}_{branch.Order}"
                     };
-                    level.Nodes.Add(branchNode);
+                    masteryNode.Nodes.Add(branchNode);
 
                     foreach (var chain in branch.Chains)
                     {
@@ -170,8 +168,7 @@ public sealed class SkillTreeView : TreeView
                         // The last level gives the maximum, so Levels must not be empty.
                         var max = chain.Levels[^1].Basic_Level;
 
-                        var first = chain.First;
-                        var chainName = first.GetRealName();
+                        var chainName = chain.First.GetRealName();
                         // The level (known/max) and the colour are what somebody reads at a glance.
                         var text = known > 0 ? $"{chainName} ({known}/{max})" : chainName;
 
@@ -192,8 +189,8 @@ public sealed class SkillTreeView : TreeView
                 }
 
                 // Tick the mastery when EVERY group under it is ticked, like a folder would.
-                level.Checked = level.Nodes.Count > 0 && level.Nodes.Cast<TreeNode>().All(n => n.Checked);
-                SetIcon(level, groups.GetValueOrDefault(mastery.Id)?.FirstOrDefault()?.Chains.FirstOrDefault());
+                masteryNode.Checked = masteryNode.Nodes.Count > 0 && masteryNode.Nodes.Cast<TreeNode>().All(n => n.Checked);
+                SetIcon(masteryNode, groups.GetValueOrDefault(mastery.Id)?.FirstOrDefault()?.Chains.FirstOrDefault());
             }
 
             // Reopen the nodes that were open before, loading their children's icons.
