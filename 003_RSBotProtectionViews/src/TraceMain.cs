@@ -61,7 +61,7 @@ public class TraceMain : SDUI.Controls.DoubleBufferedControl
             Radius = 10,
             ShadowDepth = 4,
             Location = new Point(8, 8),
-            Size = new Size(734, RightColumn)
+            Size = new Size(734, 380)
         };
 
         var y = 36;
@@ -723,7 +723,7 @@ public class TraceMain : SDUI.Controls.DoubleBufferedControl
         if (_btnStop.Enabled != (tracing != null))
             _btnStop.Enabled = tracing != null;
 
-        var (state, index) = GameTrace.Snapshot();
+        var (state, tries) = GameTrace.Snapshot();
         string stateText;
         if (following)
             stateText = string.Format(Lang("TraceWithBot",
@@ -737,7 +737,7 @@ public class TraceMain : SDUI.Controls.DoubleBufferedControl
                 GameTrace.TraceState.Active => string.Format(Lang("TraceActive", "Tracing {0}"), tracing),
                 GameTrace.TraceState.Broken => GameTrace.AutoRetrace
                     ? string.Format(Lang("TraceBrokenRetry", "Trace of {0} ended; tries in a row {1}/{2}"),
-                        tracing, index, 5)
+                        tracing, tries, GameTrace.MaxTries)
                     : string.Format(Lang("TraceBroken", "Trace of {0} ended"), tracing),
                 GameTrace.TraceState.Waiting => string.Format(Lang("TraceWaiting",
                     "{0} is not in sight; waiting"), tracing),
