@@ -63,9 +63,9 @@ public sealed class FatigueStatus
             // backwards adds zero; for example 3,000 s reported plus 700 s elapsed with limits 1/3
             // h gives 3,700 ≥ 3,600, so Orange with 10,800 − 3,700 = 7,100 s left.
             var elapsed = Math.Max(0, (long)(DateTime.UtcNow - _updatedUtc).TotalSeconds);
-            var current = Math.Min(uint.MaxValue, (ulong)_secondsSpent + (ulong)elapsed);
-            var fullLimit = (ulong)_fullExpHours * 3600UL;
-            var rewardLimit = (ulong)_totalRewardHours * 3600UL;
+            var current = Math.Min(uint.MaxValue, _secondsSpent + (ulong)elapsed);
+            var fullLimit = _fullExpHours * 3600UL;
+            var rewardLimit = _totalRewardHours * 3600UL;
             if (current < fullLimit)
                 return new FatigueSnapshot(
                     FatigueBonusState.Green,
