@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game server: the town NPCs' windows — the shop, the smith's repair, the storage
  * and the guild storage — on the world's gold, bag, storage and guild storage. Layouts and error
- * numbers as the bot states them (001_RSBotCore Components/ShoppingManager.Window.cs):
+ * numbers as the bot states them (RSBot.Core Components/ShoppingManager.Window.cs):
  * 0x7046 talk with option 1 (the shop) -> 0xB046;
  * 0x703C / 0x7250 storage / guild storage open -> 0x3049 / 0x3255 contents, then 0xB03C / 0xB250;
  * 0x703E repair all -> 0x304E gold, 0xB03E; 0x7034 buy, sell, storage moves and gold -> 0x304E, 0xB034.
