@@ -1,5 +1,5 @@
 /*
- * The Skills plugin against the game server stand-in: each job once as the bot joins it (the
+ * The Skills plugin against the game server stand-in: each part once as the bot uses it (the
  * plugin started, a character loading with chains ticked, the mastery button, the town walk's step
  * at a potion merchant), then the rules of the skill tree and of the skill down.
  */
